@@ -29,27 +29,27 @@ namespace PrireNor.WFES
 
         public static object setAttrib(int iEntityId, object oEntityKey, object sAttribName, object oAttribValue)
         {
-            Attributes[Tuple.Create<object, object, object>(iEntityId, oEntityKey, sAttribName)] = oAttribValue;
+            Attributes[AttributeKey(iEntityId, oEntityKey, sAttribName)] = oAttribValue;
             return null;
         }
 
         public static object setAttrib(string sEntityName, object oEntityKey, object sAttribName, object oAttribValue)
         {
-            Attributes[Tuple.Create<object, object, object>(sEntityName, oEntityKey, sAttribName)] = oAttribValue;
+            Attributes[AttributeKey(sEntityName, oEntityKey, sAttribName)] = oAttribValue;
             return null;
         }
 
         public static object getAttrib(int iEntityId, object oEntityKey, object sAttribName)
         {
             object value;
-            Attributes.TryGetValue(Tuple.Create<object, object, object>(iEntityId, oEntityKey, sAttribName), out value);
+            Attributes.TryGetValue(AttributeKey(iEntityId, oEntityKey, sAttribName), out value);
             return value;
         }
 
         public static object getAttrib(string sEntityName, object oEntityKey, object sAttribName)
         {
             object value;
-            Attributes.TryGetValue(Tuple.Create<object, object, object>(sEntityName, oEntityKey, sAttribName), out value);
+            Attributes.TryGetValue(AttributeKey(sEntityName, oEntityKey, sAttribName), out value);
             return value;
         }
 
@@ -124,6 +124,11 @@ namespace PrireNor.WFES
         public static object RaiseErrorIntermediateEvent(object namedErrorEvent)
         {
             return Report("RaiseErrorIntermediateEvent", namedErrorEvent);
+        }
+
+        private static Tuple<object, object, object> AttributeKey(object entity, object oEntityKey, object sAttribName)
+        {
+            return Tuple.Create(entity, oEntityKey, sAttribName);
         }
 
         private static object Report(string call, params object[] args)
