@@ -150,9 +150,9 @@ namespace PrireNor.ComponentLibrary
                 try
                 {
                     // Convert json string into a json object
-                    object parsedParameters = Eval.JScriptEvaluate("var par = " + ToJsonText(GetLocals(engine)[2]), null, engine);
+                    object parsedParameters = Eval.JScriptEvaluate("var par = " + ToJsonText(GetLocals(engine)[2]) + "; par", null, engine);
                     GetLocals(engine)[2] = parsedParameters;
-                    object parsedFieldInfo = Eval.JScriptEvaluate("var fi = " + ToJsonText(GetLocals(engine)[1]), null, engine);
+                    object parsedFieldInfo = Eval.JScriptEvaluate("var fi = " + ToJsonText(GetLocals(engine)[1]) + "; fi", null, engine);
                     GetLocals(engine)[1] = parsedFieldInfo;
                     return Eval.JScriptEvaluate(sRule, engine);
                 }

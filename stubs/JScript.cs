@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Acornima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Runtime;
@@ -104,12 +103,7 @@ namespace Microsoft.JScript
             }
             try
             {
-                Prepared<Script> script = Engine.PrepareScript(source);
-                JsValue value = engine.Evaluate(script);
-                // In JScript .NET a var statement gives the value that it assigns
-                VariableDeclaration declaration = script.Program.Body.Count > 0 ? script.Program.Body[script.Program.Body.Count - 1] as VariableDeclaration : null;
-                Identifier variable = declaration != null ? declaration.Declarations[declaration.Declarations.Count - 1].Id as Identifier : null;
-                return Convert.ToClr(variable != null ? engine.GetValue(variable.Name) : value);
+                return Convert.ToClr(engine.Evaluate(source));
             }
             finally
             {
