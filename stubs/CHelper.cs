@@ -27,29 +27,16 @@ namespace PrireNor.WFES
             return null;
         }
 
-        public static object setAttrib(int iEntityId, object oEntityKey, object sAttribName, object oAttribValue)
+        public static object setAttrib(object entity, object oEntityKey, object sAttribName, object oAttribValue)
         {
-            Attributes[AttributeKey(iEntityId, oEntityKey, sAttribName)] = oAttribValue;
+            Attributes[Tuple.Create(entity, oEntityKey, sAttribName)] = oAttribValue;
             return null;
         }
 
-        public static object setAttrib(string sEntityName, object oEntityKey, object sAttribName, object oAttribValue)
-        {
-            Attributes[AttributeKey(sEntityName, oEntityKey, sAttribName)] = oAttribValue;
-            return null;
-        }
-
-        public static object getAttrib(int iEntityId, object oEntityKey, object sAttribName)
+        public static object getAttrib(object entity, object oEntityKey, object sAttribName)
         {
             object value;
-            Attributes.TryGetValue(AttributeKey(iEntityId, oEntityKey, sAttribName), out value);
-            return value;
-        }
-
-        public static object getAttrib(string sEntityName, object oEntityKey, object sAttribName)
-        {
-            object value;
-            Attributes.TryGetValue(AttributeKey(sEntityName, oEntityKey, sAttribName), out value);
+            Attributes.TryGetValue(Tuple.Create(entity, oEntityKey, sAttribName), out value);
             return value;
         }
 
@@ -124,11 +111,6 @@ namespace PrireNor.WFES
         public static object RaiseErrorIntermediateEvent(object namedErrorEvent)
         {
             return Report("RaiseErrorIntermediateEvent", namedErrorEvent);
-        }
-
-        private static Tuple<object, object, object> AttributeKey(object entity, object oEntityKey, object sAttribName)
-        {
-            return Tuple.Create(entity, oEntityKey, sAttribName);
         }
 
         private static object Report(string call, params object[] args)
