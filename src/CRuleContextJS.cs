@@ -24,7 +24,7 @@ namespace PrireNor.ComponentLibrary
     {
         private static object EntityArray;
 
-        private static object internalIsTraceEnabledSet = false;
+        private static bool internalIsTraceEnabledSet = false;
         private static object internalIsTraceEnabled;
 
         public static void testMethod(ICAPIWorkItem Me, CButtonInfo BAButtonInfo)
@@ -187,7 +187,7 @@ namespace PrireNor.ComponentLibrary
 
         public static object isTraceEnabled()
         {
-            if (JSConvert.ToBoolean(internalIsTraceEnabledSet, true)) return internalIsTraceEnabled;
+            if (internalIsTraceEnabledSet) return internalIsTraceEnabled;
             internalIsTraceEnabled = CallHelper("isTraceEnabled");
             internalIsTraceEnabledSet = true;
             return internalIsTraceEnabled;
@@ -360,8 +360,7 @@ namespace PrireNor.ComponentLibrary
             if (IsNullOrDBNull(bValue))
                 return false;
 
-            object strMail = bValue;
-            if (JSConvert.ToBoolean(CallHelper("BAIsInvalidEmail", strMail), true))
+            if (JSConvert.ToBoolean(CallHelper("BAIsInvalidEmail", bValue), true))
                 return true;
             else
                 return false;
