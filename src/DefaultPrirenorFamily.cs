@@ -17,11 +17,11 @@ namespace PrireNor.ComponentLibrary {
 		/// <summary>
 		/// The body is empty, so calling this has no effect on the work item or the button.
 		/// </summary>
-		public static void testMethod(ICAPIWorkItem Me,CButtonInfo BAButtonInfo) 
+		public static new void testMethod(ICAPIWorkItem Me,CButtonInfo BAButtonInfo) 
 		{
 		}		
 		//Necesario para que los formularios puedan ser expresados. No borrar
-		public static new string Fntn() 
+		public static string Fntn() 
 		{
 			// The returned text must stay in step with testMethod above: same name and parameter
 			// list, with the parameters written in name:type form and the body given as a
