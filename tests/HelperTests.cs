@@ -8,7 +8,7 @@ namespace PrireNor.ComponentLibrary.Tests
     public class HelperTests
     {
         [Fact]
-        public void J6_ValueHelpersTreatDBNullAsNull()
+        public void ValueHelpersTreatDBNullAsNull()
         {
             Assert.Equal(true, CRuleContextJS.evalRule("BAIsTrue('1') && BAIsBlank(null) && BAIsFalse(false) && BANoSelected('0') && !BAIsTrue('yes')"));
             Assert.True(CRuleContextJS.BAIsBlank(DBNull.Value));
@@ -26,7 +26,7 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J7_DateHelpers()
+        public void DateHelpers()
         {
             Assert.Equal(2024.0, CRuleContextJS.evalRule("BADate(\"2024\", \"5\", \"1\").getFullYear()"));
             Assert.Equal(new DateTime(2024, 5, 1), CRuleContextJS.BADate("2024", 5.0, "1"));
@@ -34,7 +34,7 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J8_IsAttributeRepeatedIgnoresNulls()
+        public void IsAttributeRepeatedIgnoresNulls()
         {
             Assert.True(CRuleContextJS.IsAttributeRepeated(RuleTests.Table("a", "b", "a"), "Name"));
             Assert.False(CRuleContextJS.IsAttributeRepeated(RuleTests.Table("a", "b"), "Name"));
@@ -43,7 +43,7 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J9_HostAttributesAndTextHelpers()
+        public void HostAttributesAndTextHelpers()
         {
             Assert.Equal("Ann", CRuleContextJS.evalRule("setAttrib('Customer', 1, 'Name', 'Ann'); getAttrib('Customer', 1, 'Name')"));
             Assert.Equal("Bob|null", CRuleContextJS.evalRule("setAttrib(3, 1, 'Name', 'Bob'); getAttrib(3, 1, 'Name') + '|' + getAttrib('3', 1, 'Name')"));
@@ -52,14 +52,14 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J10_WorkflowCallsReachTheHost()
+        public void WorkflowCallsReachTheHost()
         {
             string output = RuleTests.Captured(() => Console.Out, Console.SetOut, () => CRuleContextJS.evalRule("suspendProcess(null, 7, 0); doWorkItemById(1, 2)"));
             Assert.Equal("host: suspendProcess(, 7, 0)" + Environment.NewLine + "host: doWorkItemById(1, 2)" + Environment.NewLine, output);
         }
 
         [Fact]
-        public void J11_TraceWritesAndTraceStateIsKept()
+        public void TraceWritesAndTraceStateIsKept()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
             Environment.SetEnvironmentVariable("PRIRENOR_TRACE", folder);

@@ -48,14 +48,14 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J1_RuleCallsHelperByPlainName()
+        public void RuleCallsHelperByPlainName()
         {
             Assert.Equal("blank", CRuleContextJS.evalRule("BAIsBlank('') ? 'blank' : 'valued'"));
             Assert.Equal(3.0, CRuleContextJS.processRule("1 + 2"));
         }
 
         [Fact]
-        public void J2_ReferencesAreVariablesOfTheRule()
+        public void ReferencesAreVariablesOfTheRule()
         {
             CCredential credential = new CCredential();
             WorkItem me = new WorkItem();
@@ -66,13 +66,13 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J3_UserFieldCodeSeesFieldInfoAndResponse()
+        public void UserFieldCodeSeesFieldInfoAndResponse()
         {
             Assert.Equal("f:r", CRuleContextJS.processUserFieldCode("FieldInfo + ':' + FieldResponse", "f", "r", new WorkItem()));
         }
 
         [Fact]
-        public void J4_JsonParametersBecomeObjects()
+        public void JsonParametersBecomeObjects()
         {
             Assert.Equal("4x", CRuleContextJS.processUserFieldCode2("parameters.amount + par.amount + fi.name + fieldInfo.name.substr(1)", "{\"name\":\"x\"}", "{\"amount\":2}", null));
             JScriptException error = Assert.Throws<JScriptException>(() => CRuleContextJS.processUserFieldCode2("1", "{}", "alert('x')", null));
@@ -80,7 +80,7 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J5_FailingRuleIsLoggedAndThrown()
+        public void FailingRuleIsLoggedAndThrown()
         {
             JScriptException logged = null;
             string log = Captured(() => Console.Error, Console.SetError, () => logged = Assert.Throws<JScriptException>(() => CRuleContextJS.evalRule("throw 'no stock'")));
@@ -92,7 +92,7 @@ namespace PrireNor.ComponentLibrary.Tests
         }
 
         [Fact]
-        public void J12_FntnDeclaresTestMethodWithItsRealSignature()
+        public void FntnDeclaresTestMethodWithItsRealSignature()
         {
             MethodInfo method = typeof(DefaultPrirenorFamily).GetMethod("testMethod");
             string parameters = string.Join(",", method.GetParameters().Select(p => p.Name + ":" + p.ParameterType.Name));
